@@ -1,0 +1,153 @@
+using System;
+using System.Xml;
+
+namespace com.fenmevo.ers2.client
+{
+    /// <summary> A silly class used for creating file browsers...
+    /// 
+    /// </summary>
+    public class BasicFileObject
+    {
+        /// <summary>
+        /// Builds the root of the tree; a null element gives an unnamed object with no children
+        /// array, so GetChild and GetChildren on it fail or return null.
+        /// </summary>
+        public BasicFileObject(XmlElement rootFO, BasicFileSystem bfs)
+        {
+            this.m_FileSystem = bfs;
+            if (rootFO == null)
+                this.m_Name = "";
+            else
+            {
+                // assume the fo is a folder
+                setValues(rootFO);
+
+                // children
+                XmlNodeList xfo = rootFO.GetElementsByTagName("file-object");
+                // GetElementsByTagName matches all descendants, not only direct children, so
+                // nested objects also appear among the children of every ancestor.
+                m_Children = new BasicFileObject[xfo.Count];
+                for (int i = 0; i < xfo.Count; i++)
+                m_Children[i] = new BasicFileObject((XmlElement)xfo[i], bfs, this);
+            }
+        }
+
+        public BasicFileObject(XmlElement fo, BasicFileSystem fs, BasicFileObject parentfo)
+        {
+            m_Parent = parentfo;
+            this.m_FileSystem = fs;
+            setValues(fo);
+
+            // children
+            XmlNodeList xfo = fo.GetElementsByTagName("file-object");
+            m_Children = new BasicFileObject[xfo.Count];
+            for (int i = 0; i < xfo.Count; i++)
+            m_Children[i] = new BasicFileObject((XmlElement)xfo[i], fs, this);
+        }
+
+        /// <summary>
+        /// Attributes that are absent come back as empty strings, so name and extension are never
+        /// null and the flags are true only for the exact text "true".
+        /// </summary>
+        private void setValues(XmlElement fo)
+        {
+            m_Name = fo.GetAttribute("name");
+            m_Ext = fo.GetAttribute("ext");
+
+            // folder?
+            String sFolder = fo.GetAttribute("is-folder");
+            m_bFolder = "true".Equals(sFolder);
+
+            // is-data?
+            sFolder = fo.GetAttribute("is-data");
+            m_bData = "true".Equals(sFolder);
+
+            // last mod
+            try
+            {
+                // A missing or non-numeric timestamp makes the conversion throw, and the value
+                // becomes -1.
+                m_LastModifed = System.Convert.ToInt64(fo.GetAttribute("last-modified"));
+            }
+            catch (System.Exception e)
+            {
+                m_LastModifed = - 1;
+            }
+
+            // path
+            m_Path = fo.InnerText;
+        }
+        
+        public string GetName()
+        {
+            return m_Name;
+        }
+
+        public string GetExtension()
+        {
+            return m_Ext;
+        }
+
+        public string GetPath()
+        {
+            return m_Path;
+        }
+
+        public BasicFileSystem GetFileSystem()
+        {
+            return m_FileSystem;
+        }
+
+        public BasicFileObject GetParent()
+        {
+            return m_Parent;
+        }
+
+        /// <summary>
+        /// Compares names exactly and case-sensitively and returns the first match, or null when
+        /// none matches.
+        /// </summary>
+        public BasicFileObject GetChild(String name)
+        {
+            for (int i = 0; i < m_Children.Length; i++)
+            {
+                if (m_Children[i].GetName().Equals(name))
+                    return m_Children[i];
+            }
+            return null;
+        }
+
+        public bool IsFolder()
+        {
+            return m_bFolder;
+        }
+
+        public bool IsData()
+        {
+            return m_bData;
+        }
+
+        public long LastModified()
+        {
+            return m_LastModifed;
+        }
+
+        public BasicFileObject[] GetChildren()
+        {
+            return m_Children;
+        }
+
+        private BasicFileObject[] m_Children;
+
+        private BasicFileObject m_Parent;
+        private BasicFileSystem m_FileSystem;
+
+        private long m_LastModifed;
+        private bool m_bFolder;
+        private bool m_bData;
+        private String m_Ext;
+
+        private String m_Name;
+        private String m_Path;
+    }
+}
