@@ -21,8 +21,7 @@ namespace com.fenmevo.ers2.client
        
        public ERSClient()
         {
-            // SetupLog4JDefaultAppender is empty and m_LogConfigured is never set to true, so this
-            // call has no effect.
+            // Sets up a console appender once, unless the application configured log4net itself.
             if (!m_LogConfigured) SetupLog4JDefaultAppender();
             m_ConnectionObject= new ConnectionObject(this, m_Log);
         }
@@ -576,6 +575,9 @@ namespace com.fenmevo.ers2.client
         
         private static void SetupLog4JDefaultAppender()
         {
+            log4net.Repository.ILoggerRepository repository = LogManager.GetRepository(typeof(ERSClient).Assembly);
+            if (!repository.Configured) log4net.Config.BasicConfigurator.Configure(repository);
+            m_LogConfigured = true;
         }
                 
 		#region INSTANCE VARIABLES
