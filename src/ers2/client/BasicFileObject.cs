@@ -23,9 +23,8 @@ namespace com.fenmevo.ers2.client
                 setValues(rootFO);
 
                 // children
-                XmlNodeList xfo = rootFO.GetElementsByTagName("file-object");
-                // GetElementsByTagName matches all descendants, not only direct children, so
-                // nested objects also appear among the children of every ancestor.
+                // only the direct child file-objects; nested ones belong to their own folder
+                XmlNodeList xfo = rootFO.SelectNodes("file-object");
                 m_Children = new BasicFileObject[xfo.Count];
                 for (int i = 0; i < xfo.Count; i++)
                 m_Children[i] = new BasicFileObject((XmlElement)xfo[i], bfs, this);
@@ -39,7 +38,7 @@ namespace com.fenmevo.ers2.client
             setValues(fo);
 
             // children
-            XmlNodeList xfo = fo.GetElementsByTagName("file-object");
+            XmlNodeList xfo = fo.SelectNodes("file-object");
             m_Children = new BasicFileObject[xfo.Count];
             for (int i = 0; i < xfo.Count; i++)
             m_Children[i] = new BasicFileObject((XmlElement)xfo[i], fs, this);
@@ -74,8 +73,8 @@ namespace com.fenmevo.ers2.client
                 m_LastModifed = - 1;
             }
 
-            // path
-            m_Path = fo.InnerText;
+            // path, the element's own text without that of its children
+            m_Path = fo.SelectSingleNode("text()")?.Value;
         }
         
         public string GetName()
