@@ -258,7 +258,7 @@ namespace com.fenmevo.ers2.client
                     m_Log.Error("Generate Data Exception: ",e);                    
                     // The entries are added with Hashtable.Add. If the listener's JobInfo already
                     // holds one of these labels, Add throws from inside this catch block.
-                    JobInfo jobInfo = l.GetJobInfo(); 
+                    JobInfo jobInfo = l.GetJobInfo() ?? new JobInfo();
                     jobInfo.SetString(JobInfo.Labels.NAME, dataName);
                     jobInfo.name= dataName;
                     jobInfo.statusCode= JobInfo.STATUS_LOGGED_EXCEPTION;
@@ -306,7 +306,7 @@ namespace com.fenmevo.ers2.client
             }
             catch(Exception e) {
                     m_Log.Error("Exception: " +e.Message, e);
-                    JobInfo njobInfo= l.GetJobInfo();
+                    JobInfo njobInfo= l.GetJobInfo() ?? new JobInfo();
                     njobInfo.SetString(JobInfo.Labels.NAME,name);
                     njobInfo.SetInteger(JobInfo.Labels.STATUS_CODE,JobInfo.STATUS_LOGGED_EXCEPTION);
                     return njobInfo;
@@ -402,7 +402,7 @@ namespace com.fenmevo.ers2.client
             }
             catch (Exception e) {
                     m_Log.Error("Render Report Exception: ",e);                    
-                    JobInfo jobInfo = l.GetJobInfo();
+                    JobInfo jobInfo = l.GetJobInfo() ?? new JobInfo();
                     jobInfo.SetString(JobInfo.Labels.NAME, reportName);
                     jobInfo.name= reportName;
                     jobInfo.statusCode= JobInfo.STATUS_LOGGED_EXCEPTION;
