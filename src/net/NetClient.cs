@@ -96,6 +96,7 @@ namespace com.fenmevo.net {
 			finally
 			{
 			m_Client = null;
+			m_MessageChannel = null;
 			}
         }
 
@@ -117,8 +118,7 @@ namespace com.fenmevo.net {
         }
 
         /// <summary>
-        /// Reflects only the channel, which stays set after Close, so this can report true after
-        /// the socket is closed.
+        /// Reflects only the channel, which Close clears.
         /// </summary>
         public bool IsConnected() {
            if (m_MessageChannel == null) return false; 
