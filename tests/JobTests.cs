@@ -48,6 +48,15 @@ namespace com.fenmevo.tests
         }
 
         [Fact]
+        public void NestedFilesBelongOnlyToTheirFolder()
+        {
+            BasicFileObject root = NewClient().GetFileSystem("sales").GetRoot();
+            Assert.Null(root.GetChild("notes.txt"));
+            Assert.Equal("/sales/archive", root.GetChild("archive").GetPath());
+            Assert.Equal("/sales/archive/notes.txt", root.GetChild("archive").GetChild("notes.txt").GetPath());
+        }
+
+        [Fact]
         public void GetFilesAndGetReportsListAFolder()
         {
             ERSClient client = NewClient();
@@ -129,6 +138,21 @@ namespace com.fenmevo.tests
         }
 
         [Fact]
+        public void RefusedSignInAndNoServerGiveALoggedException()
+        {
+            ERSClient wrong = new ERSClient("localhost", m_Server.GetPort(), "Anonymous", "wrong");
+            Assert.Equal(JobInfo.STATUS_LOGGED_EXCEPTION, wrong.RenderReport("/sales/invoice.report", "text/plain", new MemoryStream(), null, null).statusCode);
+            Assert.Empty(wrong.GetFileSystems());
+
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            ERSClient none = new ERSClient("localhost", port, "Anonymous", "anonymous");
+            Assert.Equal(JobInfo.STATUS_LOGGED_EXCEPTION, none.RenderReport("/sales/invoice.report", "text/plain", new MemoryStream(), null, null).statusCode);
+        }
+
+        [Fact]
         public void ElixirClientSendsRepliesToTheListenerInOrder()
         {
             ElixirClient client = new ElixirClient("localhost", m_Server.GetPort());
@@ -136,6 +160,15 @@ namespace com.fenmevo.tests
             client.Send("user \"Anonymous:anonymous\";send \"/sales/summary.report\" to \"me\"[\"mime-type\"=\"text/plain\"];", l);
             Assert.Equal(new[] { "progress", "data text/plain", "job /sales/summary.report", "done" }, l.m_Events);
             client.Close();
+        }
+
+        [Fact]
+        public void ElixirClientIsNotConnectedAfterClose()
+        {
+            ElixirClient client = new ElixirClient("localhost", m_Server.GetPort());
+            Assert.True(client.IsConnected());
+            client.Close();
+            Assert.False(client.IsConnected());
         }
 
         private class RecordingListener : Listener
