@@ -144,7 +144,7 @@ namespace stubs
             {
                 XmlDocument doc = new XmlDocument();
                 XmlElement root = Add(doc, "parameters");
-                foreach (string[] p in ReadParameters(Resolve(m.Groups[2].Value)))
+                foreach (string[] p in ReadParameters(File.ReadAllLines(Resolve(m.Groups[2].Value))))
                 {
                     XmlElement parameter = Add(root, "parameter");
                     Add(parameter, "key").InnerText = p[1];
@@ -176,13 +176,13 @@ namespace stubs
         {
             long received = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             Dictionary<string, string> values = new Dictionary<string, string>();
-            string file = Resolve(path);
-            foreach (string[] p in ReadParameters(file)) values[p[1]] = p[3];
+            string[] lines = File.ReadAllLines(Resolve(path));
+            foreach (string[] p in ReadParameters(lines)) values[p[1]] = p[3];
             foreach (KeyValuePair<string, string> kv in Properties(properties)) values[kv.Key] = kv.Value;
             long started = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             StringBuilder sb = new StringBuilder();
             int pages = 1;
-            foreach (string line in File.ReadAllLines(file))
+            foreach (string line in lines)
             {
                 if (IsParameter(line)) continue;
                 if (line == "---") pages++;
@@ -240,10 +240,10 @@ namespace stubs
         /// <summary>
         /// Each parameter as the split line: "param", name, type, default.
         /// </summary>
-        private static List<string[]> ReadParameters(string file)
+        private static List<string[]> ReadParameters(string[] lines)
         {
             List<string[]> parameters = new List<string[]>();
-            foreach (string line in File.ReadAllLines(file))
+            foreach (string line in lines)
                 if (IsParameter(line)) parameters.Add(line.Split(' ', 4));
             return parameters;
         }
