@@ -90,6 +90,10 @@ namespace com.fenmevo.tests
             Assert.Equal("text/plain", job.mimeType);
             Assert.Equal(stream.Length, job.byteCount);
             Assert.Equal(2, job.pageCount);
+
+            // the command has no escape for a double quote, so a value holding one is refused
+            properties["customer"] = "Acme \"Best\" Ltd";
+            Assert.Throws<ArgumentException>(() => NewClient().RenderReport("/sales/invoice.report", "text/plain", new MemoryStream(), properties, null));
         }
 
         [Fact]

@@ -49,9 +49,9 @@ namespace com.fenmevo.ers2.client
             try
             {
 		    		StringBuilder sb= new StringBuilder();
-		    		// The file name is placed inside double quotes as given, so a name containing
-		    		// a quote changes the command.
-		    		sb.Append("query parameters in ").Append('"').Append(fileName).Append('"').Append(";");
+		    		// The file name is placed inside double quotes; a name containing a quote is
+		    		// refused.
+		    		sb.Append("query parameters in ").Append('"').Append(Quotable(fileName)).Append('"').Append(";");
 		    		ConnectAndSend(sb.ToString(), l);						
                     XmlDocument doc = l.GetReply();
                     if (doc== null) return Parameter.EMPTY_ARRAY;                    
@@ -112,7 +112,7 @@ namespace com.fenmevo.ers2.client
 				  try
 			      {
 						      StringBuilder sb= new StringBuilder();
-						      sb.Append("query filesystem ").Append('"').Append(filesystem).Append('"').Append(";");
+						      sb.Append("query filesystem ").Append('"').Append(Quotable(filesystem)).Append('"').Append(";");
 						      
 						      ConnectAndSend(sb.ToString(), m_Listener);	
 						      XmlDocument doc = m_Listener.GetReply();
@@ -177,7 +177,7 @@ namespace com.fenmevo.ers2.client
                     {
                     	StringBuilder sb= new StringBuilder();
                     	sb.Append("query files in \"");
-                    	sb.Append(fs).Append("\";");
+                    	sb.Append(Quotable(fs)).Append("\";");
                     	 ConnectAndSend(sb.ToString(), m_Listener);	
                     	 XmlDocument doc = m_Listener.GetReply();
                     	 XmlElement docelement= doc.DocumentElement;
@@ -210,7 +210,7 @@ namespace com.fenmevo.ers2.client
                     {
                     	StringBuilder sb= new StringBuilder();
                     	sb.Append("query reports in \"");
-                    	sb.Append(fs).Append("\";");
+                    	sb.Append(Quotable(fs)).Append("\";");
                     	 ConnectAndSend(sb.ToString(), m_Listener);	
                     	 XmlDocument doc = m_Listener.GetReply();
                     	 XmlElement docelement= doc.DocumentElement;
@@ -281,7 +281,7 @@ namespace com.fenmevo.ers2.client
         /// </summary>
         private void FormGenerateMessage(StringBuilder sb, string name, string propertylist)
 		{
-			sb.Append("generate \"").Append(name).Append("\"");
+			sb.Append("generate \"").Append(Quotable(name)).Append("\"");
 			if ( propertylist!=null && propertylist.Length > 0)
 				sb.Append("["). Append(propertylist).Append("]");
 		}               
@@ -297,7 +297,7 @@ namespace com.fenmevo.ers2.client
             {
                 StringBuilder sb= new StringBuilder();
                 UserInfo(sb);
-                sb.Append("trigger \"").Append(name).Append('"');
+                sb.Append("trigger \"").Append(Quotable(name)).Append('"');
                 String props= null;
                 if (jobProperties!= null && jobProperties.Count > 0) props= GetStringProperties(jobProperties);
                 if ( props!= null && props.Length > 0) sb.Append('[').Append(props).Append(']');                
@@ -345,7 +345,7 @@ namespace com.fenmevo.ers2.client
                 StringBuilder sb = new StringBuilder();
                 while(ie.MoveNext())
                 {
-                    sb.Append("\"").Append(ie.Key).Append("\"=").Append("\"").Append(ie.Value).Append("\"");
+                    sb.Append("\"").Append(Quotable(ie.Key)).Append("\"=").Append("\"").Append(Quotable(ie.Value)).Append("\"");
                     // A comma goes between pairs only. For 2 entries k runs 0 then 1, giving
                     // "a"="1","b"="2".
                     if(k< targetProperties.Count -1) sb.Append(',');
@@ -359,7 +359,7 @@ namespace com.fenmevo.ers2.client
        
         /// <summary>
         /// Hashtable enumeration order is unspecified, so the order of pairs in the command can
-        /// vary between runs. Keys and values are not escaped.
+        /// vary between runs. Keys and values containing a quote are refused.
         /// </summary>
         private String GetStringProperties(System.Collections.Hashtable properties)
         {
@@ -368,7 +368,7 @@ namespace com.fenmevo.ers2.client
 		    StringBuilder sb = new StringBuilder();
 		    while(ie.MoveNext())
 		    {
-		        sb.Append("\"").Append(ie.Key).Append("\"=").Append("\"").Append(ie.Value).Append("\"");
+		        sb.Append("\"").Append(Quotable(ie.Key)).Append("\"=").Append("\"").Append(Quotable(ie.Value)).Append("\"");
 		        if(k< properties.Count -1) sb.Append(',');
 		        k++;
 		    }		    
@@ -449,15 +449,15 @@ namespace com.fenmevo.ers2.client
         private void FormSentMessage(StringBuilder sb, string reportName, System.String propertylist, string mimeType, string target, System.String targetProperties)
         {
 
-				sb.Append("send \"").Append(reportName).Append("\"");
+				sb.Append("send \"").Append(Quotable(reportName)).Append("\"");
 				if (propertylist!=null && propertylist.Length > 0)
 					sb.Append("[").Append(propertylist).Append("]");
 
-					sb.Append(" to ").Append("\"").Append(target).Append("\""); 
+					sb.Append(" to ").Append("\"").Append(Quotable(target)).Append("\""); 
 				  
                 // mime-type always comes first. Example: send "r"["a"="1"] to
                 // "me"["mime-type"="pdf","x"="y"];
-                String tproperties="\"mime-type\"=\""+ mimeType +"\"";            
+                String tproperties="\"mime-type\"=\""+ Quotable(mimeType) +"\"";            
 		    	// Target property text of 2 characters or fewer is dropped.
 		    	if (targetProperties!=null && targetProperties.Length > 2)
 		    	{
@@ -474,8 +474,20 @@ namespace com.fenmevo.ers2.client
 		 {
 		 	if(m_UserName==null) return;
 			sb.Append("user ");
-            sb.Append("\"").Append(m_UserName).Append(':').Append(m_Password).Append("\";");
+            sb.Append("\"").Append(Quotable(m_UserName)).Append(':').Append(Quotable(m_Password)).Append("\";");
          }
+
+        /// <summary>
+        /// The command text has no escape for a double quote, so a value containing one would end
+        /// its quoted field early; such a value is refused instead.
+        /// </summary>
+        private static String Quotable(Object value)
+        {
+            String text = value == null ? null : value.ToString();
+            if (text != null && text.IndexOf('"') >= 0)
+                throw new ArgumentException("A double quote is not allowed in a quoted value.");
+            return text;
+        }
 
         /// <summary>
         /// Drops the connection whatever the mode, unlike the internal Close.
