@@ -61,7 +61,9 @@ namespace com.fenmevo.tests
         {
             ERSClient client = NewClient();
             Assert.Equal(new[] { "customers.data", "invoice.report", "summary.report" }, client.GetFiles("/sales"));
+            Assert.False(client.IsConnected());
             Assert.Equal(new[] { "invoice.report", "summary.report" }, client.GetReports("/sales"));
+            Assert.False(client.IsConnected());
         }
 
         [Fact]

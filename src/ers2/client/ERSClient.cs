@@ -168,8 +168,8 @@ namespace com.fenmevo.ers2.client
         }
 
         /// <summary>
-        /// Unlike the other queries there is no finally block, so Close is never called here and
-        /// the connection stays open until the next Open or Close.
+        /// Returns an empty array on failure; like the other queries it closes the connection
+        /// unless the mode reuses it.
         /// </summary>
         public String[] GetFiles(String fs) {
              BasicClientListener m_Listener = new BasicClientListener(m_Log, null);
@@ -196,13 +196,17 @@ namespace com.fenmevo.ers2.client
                     {
                     	m_Log.Error("Unable to get reports from "  + fs,e);
                     } 
+                    finally
+                    {
+                    	Close("getFiles");
+                    }
                     
                     return new String[0];
                     
         }
         
         /// <summary>
-        /// Same shape as GetFiles with a different command. It likewise never calls Close.
+        /// Same shape as GetFiles with a different command.
         /// </summary>
         public String[] GetReports(String fs) {
              BasicClientListener m_Listener = new BasicClientListener(m_Log, null);
@@ -229,6 +233,10 @@ namespace com.fenmevo.ers2.client
                     {
                     	m_Log.Error("Unable to get reports from "  + fs,e);
                     } 
+                    finally
+                    {
+                    	Close("getReports");
+                    }
                     
                     return new String[0];
                     
