@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml;
 using com.fenmevo.ers2.client;
 using com.fenmevo.net;
@@ -166,6 +167,21 @@ namespace com.fenmevo.tests
             client.Send("user \"Anonymous:anonymous\";send \"/sales/summary.report\" to \"me\"[\"mime-type\"=\"text/plain\"];", l);
             Assert.Equal(new[] { "progress", "data text/plain", "job /sales/summary.report", "done" }, l.m_Events);
             client.Close();
+
+            // a server that closes right after a data header
+            TcpListener half = new TcpListener(IPAddress.Loopback, 0);
+            half.Start();
+            Task.Run(() =>
+            {
+                using TcpClient peer = half.AcceptTcpClient();
+                MessageChannel channel = new MessageChannel(peer.GetStream());
+                channel.ReadMessage();
+                channel.WriteMessage(new DataHeaderMessage(0, "text/plain"));
+            });
+            RecordingListener cut = new RecordingListener();
+            new ElixirClient("localhost", ((IPEndPoint)half.LocalEndpoint).Port).Send("send \"/sales/summary.report\";", cut);
+            Assert.Equal(new[] { "disconnected" }, cut.m_Events);
+            half.Stop();
         }
 
         [Fact]

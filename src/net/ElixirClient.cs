@@ -83,8 +83,15 @@ namespace com.fenmevo.net
                             DataHeaderMessage hm = new DataHeaderMessage(reply.GetStatement(), reply.GetBytes());
                             String mimeType = hm.GetMimeType();
                             // A data header is always followed by the data itself, so the next
-                            // message is read directly here instead of in the loop.
+                            // message is read directly here instead of in the loop; a null one
+                            // means the server closed the connection, as above.
                             Message mReplyData = m_Client.Receive();
+                            if (mReplyData == null)
+                            {
+                                l.Disconnected();
+                                done = true;
+                                break;
+                            }
                             // The assert only runs in debug builds; in release a message of
                             // another type would be passed on as data.
                             System.Diagnostics.Debug.Assert(mReplyData.GetMessageType() == ElixirProtocol.MSG_TYPE_REPLY_DATA);
