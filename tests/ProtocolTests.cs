@@ -16,6 +16,9 @@ namespace com.fenmevo.tests
             Assert.Equal(new byte[] { 0, 6, (byte)'h', 0xC3, 0xA9, 0xE2, 0x82, 0xAC }, utf);
             Assert.Equal("h\u00e9\u20ac", ElixirProtocol.UTFToString(utf));
             Assert.Throws<IOException>(() => ElixirProtocol.UTFToString(new byte[] { 0, 1, 0xFF }));
+            string large = new string('a', 40000);
+            Assert.Equal(large, ElixirProtocol.UTFToString(ElixirProtocol.StringToUTF(large)));
+            Assert.Equal(ElixirProtocol.MSG_TYPE_ERROR, ElixirProtocol.BuildMessage(0, ElixirProtocol.MSG_TYPE_ERROR, "x").GetMessageType());
         }
 
         [Fact]

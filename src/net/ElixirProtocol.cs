@@ -93,7 +93,7 @@ namespace com.fenmevo.net
             }
             byte[] ret = GetBytes(bb);
             // The length excludes the prefix; e.g. "héllo" encodes to 6 bytes, giving prefix 0x00
-            // 0x06. Strings over 32767 encoded bytes would wrap the short.
+            // 0x06. Strings over 65535 encoded bytes would wrap the length.
             short len = (short)(ret.Length - 2);
             ret[0] = (byte)((len >> 8));
             ret[1] = (byte)(len);
@@ -117,7 +117,7 @@ namespace com.fenmevo.net
         {
             StringBuilder stringObj = new StringBuilder();
             //stringbuffer to be used by UTFToString
-            short stringLength = ReadShort(ms);
+            int stringLength = ReadShort(ms) & 0xFFFF;
             int i = 2;
             // The counter starts at 2 to skip the prefix, so the loop reads exactly the declared
             // number of encoded bytes.
@@ -217,8 +217,7 @@ namespace com.fenmevo.net
         public static Message BuildMessage(short statement, int msgType, String msgString)
         {
             byte[] msg = StringToUTF(msgString);
-            // The given message type is ignored; built messages are always requests.
-            Message ret = new Message(statement, MSG_TYPE_REQUEST, msg);
+            Message ret = new Message(statement, msgType, msg);
             return ret;
         }
 
