@@ -191,6 +191,7 @@ namespace com.fenmevo.tests
             Assert.True(client.IsConnected());
             client.Close();
             Assert.False(client.IsConnected());
+            client.Close();
         }
 
         private class RecordingListener : Listener

@@ -81,13 +81,13 @@ namespace com.fenmevo.net {
 
         
         /// <summary>
-        /// A second Close without an Open throws NullReferenceException because m_Client is null.
+        /// A second Close without an Open does nothing, as m_Client is then null.
         /// </summary>
         public void Close()
         {
             try
             {
-                m_Client.Close();              
+                m_Client?.Close();              
             }
             catch (IOException e)
             {
