@@ -125,7 +125,7 @@ namespace com.fenmevo.net
         {      
          try
             {
-                m_Channel.Close();
+                m_Channel?.Close();
                 m_Channel = null;
             }
             catch(IOException e)

@@ -108,10 +108,6 @@ namespace com.fenmevo.ers2.client
         private bool m_isDone = false;
         private bool m_isDisconnect = false;
 
-        /// <summary>
-        /// Static, so every instance logs through the logger given to the most recently constructed
-        /// listener.
-        /// </summary>
-        private static ILog m_Log;
+        private ILog m_Log;
     }
 }
