@@ -55,6 +55,7 @@ namespace com.fenmevo.tests
             Assert.Null(root.GetChild("notes.txt"));
             Assert.Equal("/sales/archive", root.GetChild("archive").GetPath());
             Assert.Equal("/sales/archive/notes.txt", root.GetChild("archive").GetChild("notes.txt").GetPath());
+            Assert.Null(root.GetChild("archive").GetChild("january.txt"));
         }
 
         [Fact]
