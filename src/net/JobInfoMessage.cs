@@ -13,7 +13,7 @@ namespace com.fenmevo.net
          private static readonly  ILog m_Log = LogManager.GetLogger(typeof(JobInfo));
          private JobInfo m_JobInfo;
 
-        public JobInfoMessage(short statement, byte[] bb ):base(statement,64, bb)
+        public JobInfoMessage(short statement, byte[] bb ):base(statement,ElixirProtocol.MSG_TYPE_JOBINFO, bb)
         {
              XmlDocument doc =GetDocument();
              XmlElement docelement= doc.DocumentElement;

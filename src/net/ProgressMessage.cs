@@ -19,7 +19,7 @@ namespace com.fenmevo.net
         /// The code argument becomes the percentage; the payload is statement, percentage, then the
         /// UTF message, matching the layout above.
         /// </summary>
-        public ProgressMessage(short statement, short code, String msg) : base(statement, 2)
+        public ProgressMessage(short statement, short code, String msg) : base(statement, ElixirProtocol.MSG_TYPE_PROGRESS)
         {
             this.m_Percent = code;
             this.m_Message = msg;
@@ -37,7 +37,7 @@ namespace com.fenmevo.net
         /// Keeps the received bytes as they are and decodes them in send order, so fields must be
         /// read statement, percentage, message.
         /// </summary>
-        public ProgressMessage(short statement, byte[] bb) : base(statement, 2)
+        public ProgressMessage(short statement, byte[] bb) : base(statement, ElixirProtocol.MSG_TYPE_PROGRESS)
         {
 
             this.m_Bytes = bb;

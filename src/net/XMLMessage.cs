@@ -30,9 +30,9 @@ namespace com.fenmevo.net
         }
         
         /// <summary>
-        /// Protocol value 17 is used by default.
+        /// The reply-XML message type is used by default.
         /// </summary>
-        public XMLMessage(short statement,  byte[] bb ) :  this(statement, 17, bb)
+        public XMLMessage(short statement,  byte[] bb ) :  this(statement, ElixirProtocol.MSG_TYPE_REPLY_XML, bb)
         {
         }
         

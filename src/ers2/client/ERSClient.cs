@@ -271,9 +271,9 @@ namespace com.fenmevo.ers2.client
                     jobInfo.name= dataName;
                     jobInfo.statusCode= JobInfo.STATUS_LOGGED_EXCEPTION;
                     jobInfo.SetInteger(JobInfo.Labels.STATUS_CODE,jobInfo.statusCode);
-                    jobInfo.byteCount= -1;
+                    jobInfo.byteCount= JobInfo.NOVALUE;
                     jobInfo.SetLong(JobInfo.Labels.BYTE_SIZE,jobInfo.byteCount);
-                    jobInfo.pageCount=-1;
+                    jobInfo.pageCount=JobInfo.NOVALUE;
                     jobInfo.SetInteger(JobInfo.Labels.PAGE_COUNT,jobInfo.pageCount);
                     return jobInfo;
                 }
@@ -415,9 +415,9 @@ namespace com.fenmevo.ers2.client
                     jobInfo.name= reportName;
                     jobInfo.statusCode= JobInfo.STATUS_LOGGED_EXCEPTION;
                     jobInfo.SetInteger(JobInfo.Labels.STATUS_CODE,jobInfo.statusCode);
-                    jobInfo.byteCount= -1;
+                    jobInfo.byteCount= JobInfo.NOVALUE;
                     jobInfo.SetLong(JobInfo.Labels.BYTE_SIZE,jobInfo.byteCount);
-                    jobInfo.pageCount=-1;
+                    jobInfo.pageCount=JobInfo.NOVALUE;
                     jobInfo.SetInteger(JobInfo.Labels.PAGE_COUNT,jobInfo.pageCount);
                     return jobInfo;
             }
