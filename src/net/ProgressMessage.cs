@@ -16,12 +16,12 @@ namespace com.fenmevo.net
         private String m_Message;
 
         /// <summary>
-        /// The code argument becomes the percentage; the payload is statement, percentage, then the
+        /// The payload is statement, percentage, then the
         /// UTF message, matching the layout above.
         /// </summary>
-        public ProgressMessage(short statement, short code, String msg) : base(statement, ElixirProtocol.MSG_TYPE_PROGRESS)
+        public ProgressMessage(short statement, short percent, String msg) : base(statement, ElixirProtocol.MSG_TYPE_PROGRESS)
         {
-            this.m_Percent = code;
+            this.m_Percent = percent;
             this.m_Message = msg;
 
             MemoryStream ms = new MemoryStream();

@@ -26,8 +26,8 @@ namespace com.fenmevo.ers2.client
 
         public void Reply(short statement, XmlDocument doc)
         {
-            m_Documentation = doc;
-            m_Log.Debug("Reply Doc: " + m_Documentation);
+            m_Document = doc;
+            m_Log.Debug("Reply Doc: " + m_Document);
         }
 
         public void Reply(short statement, String mimeType, byte[] data)
@@ -92,13 +92,13 @@ namespace com.fenmevo.ers2.client
             return m_JobInfo;
         }
 
-        public XmlDocument GetReply() { return m_Documentation; }
+        public XmlDocument GetReply() { return m_Document; }
 
         private JobInfo m_JobInfo;
 
         private int m_ByteSize;
 
-        private XmlDocument m_Documentation;
+        private XmlDocument m_Document;
 
         private Stream m_Out;
         private bool m_bError = false;

@@ -20,7 +20,7 @@ namespace com.fenmevo.ers2.client
             else
             {
                 // assume the fo is a folder
-                setValues(rootFO);
+                SetValues(rootFO);
 
                 // children
                 // only the direct child file-objects; nested ones belong to their own folder
@@ -35,7 +35,7 @@ namespace com.fenmevo.ers2.client
         {
             m_Parent = parentfo;
             this.m_FileSystem = fs;
-            setValues(fo);
+            SetValues(fo);
 
             // children
             XmlNodeList xfo = fo.SelectNodes("file-object");
@@ -48,7 +48,7 @@ namespace com.fenmevo.ers2.client
         /// Attributes that are absent come back as empty strings, so name and extension are never
         /// null and the flags are true only for the exact text "true".
         /// </summary>
-        private void setValues(XmlElement fo)
+        private void SetValues(XmlElement fo)
         {
             m_Name = fo.GetAttribute("name");
             m_Ext = fo.GetAttribute("ext");
@@ -66,11 +66,11 @@ namespace com.fenmevo.ers2.client
             {
                 // A missing or non-numeric timestamp makes the conversion throw, and the value
                 // becomes -1.
-                m_LastModifed = System.Convert.ToInt64(fo.GetAttribute("last-modified"));
+                m_LastModified = System.Convert.ToInt64(fo.GetAttribute("last-modified"));
             }
             catch (System.Exception e)
             {
-                m_LastModifed = - 1;
+                m_LastModified = - 1;
             }
 
             // path, the element's own text without that of its children
@@ -128,7 +128,7 @@ namespace com.fenmevo.ers2.client
 
         public long LastModified()
         {
-            return m_LastModifed;
+            return m_LastModified;
         }
 
         public BasicFileObject[] GetChildren()
@@ -141,7 +141,7 @@ namespace com.fenmevo.ers2.client
         private BasicFileObject m_Parent;
         private BasicFileSystem m_FileSystem;
 
-        private long m_LastModifed;
+        private long m_LastModified;
         private bool m_bFolder;
         private bool m_bData;
         private String m_Ext;

@@ -22,7 +22,7 @@ namespace com.fenmevo.ers2.client
        public ERSClient()
         {
             // Sets up a console appender once, unless the application configured log4net itself.
-            if (!m_LogConfigured) SetupLog4JDefaultAppender();
+            if (!m_LogConfigured) SetupLog4NetDefaultAppender();
             m_ConnectionObject= new ConnectionObject(this, m_Log);
         }
         
@@ -34,7 +34,7 @@ namespace com.fenmevo.ers2.client
             m_UserName=user;
             m_Password=password;
             
-            if (!m_LogConfigured) SetupLog4JDefaultAppender();
+            if (!m_LogConfigured) SetupLog4NetDefaultAppender();
             m_ConnectionObject= new ConnectionObject(this, m_Log);
         }  
         
@@ -108,14 +108,14 @@ namespace com.fenmevo.ers2.client
        /// </summary>
        public BasicFileSystem GetFileSystem(string filesystem)
          {
-                  BasicClientListener m_Listener = new BasicClientListener(m_Log, null);
+                  BasicClientListener listener = new BasicClientListener(m_Log, null);
 				  try
 			      {
 						      StringBuilder sb= new StringBuilder();
 						      sb.Append("query filesystem ").Append('"').Append(Quotable(filesystem)).Append('"').Append(";");
 						      
-						      ConnectAndSend(sb.ToString(), m_Listener);	
-						      XmlDocument doc = m_Listener.GetReply();
+						      ConnectAndSend(sb.ToString(), listener);	
+						      XmlDocument doc = listener.GetReply();
 						 	         if (doc== null) throw new Exception("no reply returned, null value");
 						               BasicFileSystem fs= new   BasicFileSystem(doc);						               
 						               return fs;
@@ -137,25 +137,25 @@ namespace com.fenmevo.ers2.client
         /// </summary>
         public String[] GetFileSystems()
         {
-                        BasicClientListener  m_Listener = new BasicClientListener(m_Log, null);
+                        BasicClientListener  listener = new BasicClientListener(m_Log, null);
 				        try
 			            {
-								      ConnectAndSend("query filesystems;", m_Listener);
-								      XmlDocument doc = m_Listener.GetReply();
+								      ConnectAndSend("query filesystems;", listener);
+								      XmlDocument doc = listener.GetReply();
 								      XmlElement docelement= doc.DocumentElement;
-								      int se=docelement.ChildNodes.Count;
+								      int count=docelement.ChildNodes.Count;
 								      int j=0;
-								      String[] iconlist= new String[se];
+								      String[] filesystemlist= new String[count];
 								      // The cast throws if the root has a non-element child, such
 								      // as a comment or whitespace, and the whole call then
 								      // returns an empty array.
 								      foreach (XmlElement el in docelement.ChildNodes)
 								      {
-									            String iconname= el.GetAttribute("name");								            
-									           iconlist[j]= iconname;
+									            String filesystemname= el.GetAttribute("name");								            
+									           filesystemlist[j]= filesystemname;
 									            j++;
 								      }
-								      return iconlist;
+								      return filesystemlist;
 						}
 						catch(Exception e)
 						{
@@ -172,25 +172,25 @@ namespace com.fenmevo.ers2.client
         /// unless the mode reuses it.
         /// </summary>
         public String[] GetFiles(String fs) {
-             BasicClientListener m_Listener = new BasicClientListener(m_Log, null);
+             BasicClientListener listener = new BasicClientListener(m_Log, null);
                     try
                     {
                     	StringBuilder sb= new StringBuilder();
                     	sb.Append("query files in \"");
                     	sb.Append(Quotable(fs)).Append("\";");
-                    	 ConnectAndSend(sb.ToString(), m_Listener);	
-                    	 XmlDocument doc = m_Listener.GetReply();
+                    	 ConnectAndSend(sb.ToString(), listener);	
+                    	 XmlDocument doc = listener.GetReply();
                     	 XmlElement docelement= doc.DocumentElement;
-                    	 int se=docelement.ChildNodes.Count;
+                    	 int count=docelement.ChildNodes.Count;
                     	 int j=0;
-                    	 String[] reportlist= new String[se];
+                    	 String[] filelist= new String[count];
                          foreach (XmlElement el in docelement.ChildNodes)
                          {
-                            String reportname= el.GetAttribute("name");								            
-                           reportlist[j]= reportname;
+                            String filename= el.GetAttribute("name");								            
+                           filelist[j]= filename;
                             j++;
                          }
-						return reportlist;                    	 
+						return filelist;                    	 
                     }
                     catch(Exception e)
                     {
@@ -209,18 +209,18 @@ namespace com.fenmevo.ers2.client
         /// Same shape as GetFiles with a different command.
         /// </summary>
         public String[] GetReports(String fs) {
-             BasicClientListener m_Listener = new BasicClientListener(m_Log, null);
+             BasicClientListener listener = new BasicClientListener(m_Log, null);
                     try
                     {
                     	StringBuilder sb= new StringBuilder();
                     	sb.Append("query reports in \"");
                     	sb.Append(Quotable(fs)).Append("\";");
-                    	 ConnectAndSend(sb.ToString(), m_Listener);	
-                    	 XmlDocument doc = m_Listener.GetReply();
+                    	 ConnectAndSend(sb.ToString(), listener);	
+                    	 XmlDocument doc = listener.GetReply();
                     	 XmlElement docelement= doc.DocumentElement;
-                    	 int se=docelement.ChildNodes.Count;
+                    	 int count=docelement.ChildNodes.Count;
                     	 int j=0;
-                    	 String[] reportlist= new String[se];
+                    	 String[] reportlist= new String[count];
                          foreach (XmlElement el in docelement.ChildNodes)
                          {
                             String reportname= el.GetAttribute("name");								            
@@ -387,7 +387,7 @@ namespace com.fenmevo.ers2.client
         /// <summary>
         /// A null target falls back to PREFERRED_TARGET.
         /// </summary>
-        private JobInfo RenderReport(string reportName, Stream os, string mimeType, System.String propertylist, string target, System.String targetPropeties)
+        private JobInfo RenderReport(string reportName, Stream os, string mimeType, System.String propertylist, string target, System.String targetProperties)
         {
             
            if (target == null)
@@ -403,7 +403,7 @@ namespace com.fenmevo.ers2.client
             {
                 StringBuilder sb= new StringBuilder();
                 UserInfo(sb);
-                FormSentMessage(sb, reportName, propertylist, mimeType, target, targetPropeties);
+                FormSendMessage(sb, reportName, propertylist, mimeType, target, targetProperties);
 				ConnectAndSend(sb.ToString(), l);				
 				m_Log.Debug("Received and processing byte data on client." );
                 return l.GetJobInfo();
@@ -454,7 +454,7 @@ namespace com.fenmevo.ers2.client
 		}
 		 }
 
-        private void FormSentMessage(StringBuilder sb, string reportName, System.String propertylist, string mimeType, string target, System.String targetProperties)
+        private void FormSendMessage(StringBuilder sb, string reportName, System.String propertylist, string mimeType, string target, System.String targetProperties)
         {
 
 				sb.Append("send \"").Append(Quotable(reportName)).Append("\"");
@@ -593,7 +593,7 @@ namespace com.fenmevo.ers2.client
         }
                 
         
-        private static void SetupLog4JDefaultAppender()
+        private static void SetupLog4NetDefaultAppender()
         {
             log4net.Repository.ILoggerRepository repository = LogManager.GetRepository(typeof(ERSClient).Assembly);
             if (!repository.Configured) log4net.Config.BasicConfigurator.Configure(repository);
