@@ -126,7 +126,7 @@ namespace com.fenmevo.net
                 // Past the end ReadByte returns -1, which has the high bit set and falls to the
                 // invalid-UTF exception.
                 int c = ms.ReadByte();
-                if ((c & 0x80) != (int)0)
+                if ((c & 0x80) != 0)
                 {
                     if ((c & 0xE0) == 0xC0)
                     {
@@ -216,9 +216,7 @@ namespace com.fenmevo.net
 
         public static Message BuildMessage(short statement, int msgType, String msgString)
         {
-            byte[] msg = StringToUTF(msgString);
-            Message ret = new Message(statement, msgType, msg);
-            return ret;
+            return new Message(statement, msgType, StringToUTF(msgString));
         }
 
         /// <summary>
@@ -241,8 +239,7 @@ namespace com.fenmevo.net
 
         public static String AsString(Message msg)
         {
-            byte[] bytes = msg.GetBytes();
-            return UTFToString(bytes);
+            return UTFToString(msg.GetBytes());
         }
 
         public static XmlDocument AsXML(Message msg)

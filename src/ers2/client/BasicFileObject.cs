@@ -54,12 +54,10 @@ namespace com.fenmevo.ers2.client
             m_Ext = fo.GetAttribute("ext");
 
             // folder?
-            String sFolder = fo.GetAttribute("is-folder");
-            m_bFolder = "true".Equals(sFolder);
+            m_bFolder = "true".Equals(fo.GetAttribute("is-folder"));
 
             // is-data?
-            sFolder = fo.GetAttribute("is-data");
-            m_bData = "true".Equals(sFolder);
+            m_bData = "true".Equals(fo.GetAttribute("is-data"));
 
             // last mod
             try

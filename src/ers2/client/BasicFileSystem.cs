@@ -21,7 +21,6 @@ namespace com.fenmevo.ers2.client
         private void BuildFileSystem(XmlDocument filesystem)
         {
             XmlElement root = filesystem.DocumentElement;
-            int l = root.ChildNodes.Count;
 
             m_FileSystemName = root.GetAttribute("system-name");
             m_DisplayName = root.GetAttribute("display-name");

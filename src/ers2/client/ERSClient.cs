@@ -117,8 +117,7 @@ namespace com.fenmevo.ers2.client
 						      ConnectAndSend(sb.ToString(), listener);	
 						      XmlDocument doc = listener.GetReply();
 						 	         if (doc== null) throw new Exception("no reply returned, null value");
-						               BasicFileSystem fs= new   BasicFileSystem(doc);						               
-						               return fs;
+						               return new BasicFileSystem(doc);
 				}
 				catch(Exception e)
 				{
@@ -397,8 +396,6 @@ namespace com.fenmevo.ers2.client
             }
 
             BasicClientListener l = new BasicClientListener(m_Log, os);
-            // Unused. Only the wrapper's log text is built from it.
-            String serverinfo= m_Server + ":" + m_Port;
             try
             {
                 StringBuilder sb= new StringBuilder();
