@@ -16,8 +16,7 @@ namespace com.fenmevo.net
         private String m_Message;
 
         /// <summary>
-        /// The payload is statement, percentage, then the
-        /// UTF message, matching the layout above.
+        /// The payload is statement, percentage, then the UTF message, matching the layout above.
         /// </summary>
         public ProgressMessage(short statement, short percent, String msg) : base(statement, ElixirProtocol.MSG_TYPE_PROGRESS)
         {

@@ -488,7 +488,7 @@ namespace com.fenmevo.ers2.client
         /// </summary>
         private static String Quotable(Object value)
         {
-            String text = value == null ? null : value.ToString();
+            String text = value?.ToString();
             if (text != null && text.IndexOf('"') >= 0)
                 throw new ArgumentException("A double quote is not allowed in a quoted value.");
             return text;
